@@ -124,6 +124,7 @@ namespace FinTechSetupHelper.Tests
                     {
                         throw new TimeoutException("installutil did not finish");
                     }
+                    // Waits for the last lines of the redirected output as well.
                     p.WaitForExit();
                 }
                 finally
