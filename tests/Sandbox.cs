@@ -23,6 +23,7 @@ namespace FinTechSetupHelper.Tests
         const string Caption = "Solvelio FinTech Setup";
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Root = FindRoot(Bin);
+        static readonly string Installer = Path.Combine(Bin, "FinTechSetupHelper.dll");
         static readonly string RunFolder = CreateRunFolder();
 
         public readonly string Dir, Source, Target, Users, Registry;
@@ -83,12 +84,12 @@ namespace FinTechSetupHelper.Tests
 
         public int Install(string[] addresses = null, params string[] answers)
         {
-            return Run(addresses, answers, Path.Combine(Bin, "FinTechSetupHelper.dll"), "/pTARGETDIR=" + Target, "/pSOURCEDIR=" + Source);
+            return Run(addresses, answers, Installer, "/pTARGETDIR=" + Target, "/pSOURCEDIR=" + Source);
         }
 
         public int Uninstall()
         {
-            return Run(null, new string[0], "/u", Path.Combine(Bin, "FinTechSetupHelper.dll"), "/pTARGETDIR=" + Target);
+            return Run(null, new string[0], "/u", Installer, "/pTARGETDIR=" + Target);
         }
 
         int Run(string[] addresses, string[] answers, params string[] args)
