@@ -27,8 +27,8 @@ namespace FinTechSetupHelper.Tests
                 Assert.True(node.WaitForExit(5000), "node still running");
             }
 
-            Assert.Equal("@echo off\r\ncd " + box.Target + "\r\npm2 start dist\\app.js", File.ReadAllText(box.Target + "StartFinTech.cmd"));
-            Assert.Equal("@echo off\r\ncd " + box.Target + "\r\npm2 stop dist\\app.js", File.ReadAllText(box.Target + "StopFinTech.cmd"));
+            Assert.Equal("@echo off\r\ncd /d " + box.Target + "\r\npm2 start dist\\app.js", File.ReadAllText(box.Target + "StartFinTech.cmd"));
+            Assert.Equal("@echo off\r\ncd /d " + box.Target + "\r\npm2 stop dist\\app.js", File.ReadAllText(box.Target + "StopFinTech.cmd"));
             Assert.StartsWith(box.Target + "StartFinTech.cmd\n", File.ReadAllText(Path.Combine(box.Dir, "Start FinTech.lnk")));
             Assert.StartsWith(box.Target + "StartFinTech.cmd\n", File.ReadAllText(Path.Combine(box.Dir, "Solvelio FinTech", "Start FinTech.lnk")));
             Assert.StartsWith(box.Target + "StopFinTech.cmd\n", File.ReadAllText(Path.Combine(box.Dir, "Solvelio FinTech", "Stop FinTech.lnk")));
@@ -92,14 +92,22 @@ namespace FinTechSetupHelper.Tests
             Assert.False(box.Exists("fintech/package-lock.json"), "npm install ran");
         }
 
-        [Fact]
-        public void MissingPm2ThatNpmCannotInstallFailsTheInstallBeforeAnythingIsWritten()
+        [Theory]
+        [InlineData(false, "Prerequisite PM2 failed to install!")]
+        [InlineData(true, "Install of Solvelio FinTech related modules failed!")]
+        public void AFailedPm2OrModulesInstallFailsTheInstallBeforeAnythingIsWritten(bool pm2, string message)
         {
+            // npm is offline, so the app's dependency can't be fetched.
             Sandbox box = new Sandbox();
+            if (pm2)
+            {
+                box.AddPm2();
+            }
+            box.Edit("fintech/package.json", package => package["dependencies"] = new JObject { ["left-pad"] = "1.3.0" });
 
             Assert.NotEqual(0, box.Install());
 
-            Assert.Contains("Prerequisite PM2 failed to install!", box.Output);
+            Assert.Contains(message, box.Output);
             Assert.False(box.Exists("fintech/StartFinTech.cmd"));
         }
 

@@ -1,6 +1,7 @@
 using System.Configuration.Install;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Xunit;
 
 namespace FinTechSetupHelper.Tests
@@ -28,6 +29,16 @@ namespace FinTechSetupHelper.Tests
             Assert.StartsWith("----- Session Start - ", lines[1]);
             Assert.Equal(new[] { "first", "second", "" }, lines.Skip(2));
             Assert.False(File.Exists(Path.Combine(dir, "setup.exe")));
+        }
+
+        [Fact]
+        public void IPAddressEntriesWithTheSameDescriptionAndAddressAreEqual()
+        {
+            IP_Address first = new IP_Address { Description = "eth0 :: lan", Address = IPAddress.Parse("10.0.0.5") };
+            IP_Address second = new IP_Address { Description = "eth0 :: lan", Address = IPAddress.Parse("10.0.0.5") };
+
+            Assert.True(first.Equals(second) && first.Equals((object)second) && first == second);
+            Assert.False(first != second);
         }
 
         [Theory]

@@ -41,6 +41,7 @@ namespace FinTechSetupHelper
         readonly bool   _USE_SHELL_EXECUTE                  = true;
         readonly string _EMPTY_PARAMETERS                   = "";
         readonly string _FILE_NOT_FOUND                     = "File Not Found";
+        readonly string _NPM_ERROR                          = "npm ERR!|npm error";
         readonly string _FINTECH_MODULES_INSTALL_FAILED     = "Install of Solvelio FinTech related modules failed!";
         readonly string _NO_WHITESPACE_ALLOWED              = "White space is not allowed";
         readonly string _CWS_NOT_INSTALLED                  = "Elavon CWS not installed!";
@@ -120,10 +121,10 @@ namespace FinTechSetupHelper
                 Log.Log.WriteLine("Writing START command.");
                 // The scripts cd into _targetDir without quotes, which is why CheckPrerequisites
                 // rejects whitespace in the path.
-                File.WriteAllText(System.IO.Path.Combine(_targetDir, _START_FINTECH), "@echo off\r\ncd " + _targetDir + "\r\npm2 start " + _FINTECH_APP);
+                File.WriteAllText(System.IO.Path.Combine(_targetDir, _START_FINTECH), "@echo off\r\ncd /d " + _targetDir + "\r\npm2 start " + _FINTECH_APP);
 
                 Log.Log.WriteLine("Writing STOP command.");
-                File.WriteAllText(System.IO.Path.Combine(_targetDir, _STOP_FINTECH), "@echo off\r\ncd " + _targetDir + "\r\npm2 stop " + _FINTECH_APP);
+                File.WriteAllText(System.IO.Path.Combine(_targetDir, _STOP_FINTECH), "@echo off\r\ncd /d " + _targetDir + "\r\npm2 stop " + _FINTECH_APP);
 
                 // Create Windows startup item.
                 if ((bool)_installSettings["RunAtStartup"])
@@ -483,8 +484,8 @@ namespace FinTechSetupHelper
         /// </summary>
         private void UninstallCleanup()
         {
-            // File.Delete ignores files that do not exist, but Directory.Delete throws if the
-            // folder holds other files, which stops the target cleanup.
+            // File.Delete ignores files that do not exist; a start-menu folder that is gone or
+            // holds other files is left, and the target cleanup goes on.
             File.Delete(System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Startup),
                 _START_FINTECH_SHORTCUT_NAME + ".lnk"));
@@ -499,9 +500,13 @@ namespace FinTechSetupHelper
                 _START_MENU_FOLDER),
                 _STOP_FINTECH_SHORTCUT_NAME) + ".lnk");
 
-            Directory.Delete(System.IO.Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu),
-                _START_MENU_FOLDER));
+            try
+            {
+                Directory.Delete(System.IO.Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu),
+                    _START_MENU_FOLDER));
+            }
+            catch { }
 
             // Clean up FinTech files.
             try
@@ -533,12 +538,13 @@ namespace FinTechSetupHelper
         private string RunCommand(string command, string args = "", string workingDir = "", bool createNoWindow = true, bool UseShellExecute = false)
         {
             StringBuilder output = new StringBuilder();
+            Process p = null;
 
             try
             {
                 Log.Log.WriteLine(string.Format("RunCommand({0}, {1}, {2}, {3}, {4})", command, args, workingDir, createNoWindow.ToString(), UseShellExecute.ToString()));
                 output = new StringBuilder("");
-                Process p = new Process();
+                p = new Process();
 
                 if (workingDir != "")
                 {
@@ -569,12 +575,12 @@ namespace FinTechSetupHelper
                 {
                     // Lines are appended with no separator, and null end-of-stream markers add
                     // nothing.
-                    output.Append(e.Data);
+                    lock (output) output.Append(e.Data);
                 });
 
                 p.ErrorDataReceived += new DataReceivedEventHandler((sender, e) =>
                 {
-                    output.Append(e.Data);
+                    lock (output) output.Append(e.Data);
                 });
 
                 p.Start();
@@ -600,6 +606,13 @@ namespace FinTechSetupHelper
                 // A failure to start is reported as "is not recognized" text so callers can match
                 // on output.
                 output.Append(_IS_NOT_RECOGNIZED);
+            }
+            finally
+            {
+                if (p != null)
+                {
+                    p.Dispose();
+                }
             }
 
             return output.ToString();
@@ -647,9 +660,9 @@ namespace FinTechSetupHelper
 
                 // Node Modules
                 Log.Log.WriteLine("Update node modules for FinTech");
-                // npm install runs in the target folder; only a "File Not Found" in its output
-                // counts as failure.
-                if (RunCommand("cmd.exe", "/c npm install", _targetDir).Contains(_FILE_NOT_FOUND))
+                // npm install runs in the target folder; a missing npm ("is not recognized") or an
+                // npm error line in its output counts as failure.
+                if (Contains(RunCommand("cmd.exe", "/c npm install", _targetDir), _IS_NOT_RECOGNIZED + "|" + _NPM_ERROR))
                 {
                     throw new InstallException(_FINTECH_MODULES_INSTALL_FAILED);
                 }
@@ -813,9 +826,9 @@ namespace FinTechSetupHelper
         public string GetTrace()
         {
             StringBuilder trace = new StringBuilder();
-            // Frame 0 is GetTrace itself, so the file and method reported are this helper, not the
-            // caller.
-            StackTrace stackTrace = new StackTrace(new StackFrame(true));
+            // The trace holds the caller's frame, where the error is logged; GetTrace's own frame
+            // is skipped.
+            StackTrace stackTrace = new StackTrace(new StackFrame(1, true));
             trace.Append(string.Format(" Stack trace for current level: {0}", stackTrace.ToString()));
             StackFrame stackFrame = stackTrace.GetFrame(0);
             trace.Append(string.Format(" File: {0}\n", stackFrame.GetFileName()));

@@ -24,14 +24,12 @@ namespace FinTechSetupHelper
             }
 
             IP_Address other = (IP_Address)obj;
-            // Address is compared by reference, so two equal IPAddress objects from different
-            // lookups are unequal.
-            return (Description == other.Description) && (Address == other.Address);
+            return (Description == other.Description) && Equals(Address, other.Address);
         }
 
         public bool Equals(IP_Address ipa)
         {
-            return (Description == ipa.Description) && (Address == ipa.Address);
+            return (Description == ipa.Description) && Equals(Address, ipa.Address);
         }
 
         public override int GetHashCode()
@@ -43,12 +41,12 @@ namespace FinTechSetupHelper
 
         public static bool operator ==(IP_Address lipa, IP_Address ripa)
         {
-            return (ripa.Description == lipa.Description) && (ripa.Address == lipa.Address);
+            return (ripa.Description == lipa.Description) && Equals(ripa.Address, lipa.Address);
         }
 
         public static bool operator !=(IP_Address lipa, IP_Address ripa)
         {
-            return (ripa.Description != lipa.Description) || (ripa.Address != lipa.Address);
+            return (ripa.Description != lipa.Description) || !Equals(ripa.Address, lipa.Address);
         }
     }
 }

@@ -34,15 +34,17 @@ namespace Log
                     // Any ".exe" in the path is turned into ".log" on every call; a path without
                     // ".exe" is left as set.
                     path = path.Replace(".exe", ".log");
-                    StreamWriter sw = new StreamWriter(path, true);
-                    // The session header is written once per process, before the first entry.
-                    if (!_started)
+                    using (StreamWriter sw = new StreamWriter(path, true))
                     {
-                        _started = true;
-                        sw.Write(String.Format("----- Session Start - {0} -----\r\n", DateTime.Now.ToString()));
+                        // The session header is written once per process, before the first entry
+                        // that is written.
+                        if (!_started)
+                        {
+                            sw.Write(String.Format("----- Session Start - {0} -----\r\n", DateTime.Now.ToString()));
+                        }
+                        sw.Write(str);
                     }
-                    sw.Write(str);
-                    sw.Close();
+                    _started = true;
                 }
                 catch { }
             }
