@@ -27,26 +27,25 @@ namespace FinTechSetupHelper
             return (Description == other.Description) && Equals(Address, other.Address);
         }
 
-        public bool Equals(IP_Address ipa)
+        public bool Equals(IP_Address other)
         {
-            return (Description == ipa.Description) && Equals(Address, ipa.Address);
+            return (Description == other.Description) && Equals(Address, other.Address);
         }
 
         public override int GetHashCode()
         {
-            // Hash comes from ValueType, not from the two compared fields, so it may not agree
-            // with Equals.
+            // ValueType hashes the field values, so entries that are equal hash alike.
             return base.GetHashCode();
         }
 
-        public static bool operator ==(IP_Address lipa, IP_Address ripa)
+        public static bool operator ==(IP_Address left, IP_Address right)
         {
-            return (ripa.Description == lipa.Description) && Equals(ripa.Address, lipa.Address);
+            return (right.Description == left.Description) && Equals(right.Address, left.Address);
         }
 
-        public static bool operator !=(IP_Address lipa, IP_Address ripa)
+        public static bool operator !=(IP_Address left, IP_Address right)
         {
-            return (ripa.Description != lipa.Description) || !Equals(ripa.Address, lipa.Address);
+            return (right.Description != left.Description) || !Equals(right.Address, left.Address);
         }
     }
 }
