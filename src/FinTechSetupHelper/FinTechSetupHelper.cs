@@ -52,7 +52,7 @@ namespace FinTechSetupHelper
         /// True only in a 32-bit process, where pointers are 4 bytes; it selects which Uninstall
         /// registry view is searched.
         /// </summary>
-        readonly bool _x86Platform                          = ((IntPtr.Size == 4) ? true : false);
+        readonly bool _x86Platform                          = IntPtr.Size == 4;
 
         private string _targetDir                           = "";
         private string _sourceDir                           = "";
@@ -517,7 +517,7 @@ namespace FinTechSetupHelper
             {
                 Context.LogMessage(string.Format("ERROR: UninstallCleanup() :: {0}", ex.Message));
                 // Falls back to %SystemDrive%\fintech when the target parameter is missing.
-                _targetDir = @Environment.ExpandEnvironmentVariables(@"%SystemDrive%\fintech");
+                _targetDir = Environment.ExpandEnvironmentVariables(@"%SystemDrive%\fintech");
             }
 
             try
@@ -543,7 +543,6 @@ namespace FinTechSetupHelper
             try
             {
                 Log.Log.WriteLine(string.Format("RunCommand({0}, {1}, {2}, {3}, {4})", command, args, workingDir, createNoWindow.ToString(), UseShellExecute.ToString()));
-                output = new StringBuilder("");
                 p = new Process();
 
                 if (workingDir != "")
@@ -631,7 +630,7 @@ namespace FinTechSetupHelper
                 Log.Log.WriteLine("Checking prerequisites...");
 
                 // Make sure we don't have white space in the path.
-                if (_targetDir.Cast<char>().Any(x => char.IsWhiteSpace(x)))
+                if (_targetDir.Any(x => char.IsWhiteSpace(x)))
                 {
                     Log.Log.WriteLine("ERROR: white spaces in path!");
                     MessageBox.Show(
