@@ -277,10 +277,10 @@ namespace FinTechSetupHelper
                                     // Skip IPv6 and loopback addresses.
                                     if (!uni.Address.ToString().Contains(":") && uni.Address.ToString() != "127.0.0.1")
                                     {
-                                        IP_Address ipa = new IP_Address();
+                                        IP_Address ipa = new IP_Address
                                         {
-                                            ipa.Description = ni.Name + " :: " + ni.Description;
-                                            ipa.Address = uni.Address;
+                                            Description = ni.Name + " :: " + ni.Description,
+                                            Address = uni.Address
                                         };
                                         ipAddresses.Add(ipAddresses.Count, ipa);
                                     }
