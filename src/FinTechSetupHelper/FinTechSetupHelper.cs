@@ -618,7 +618,7 @@ namespace FinTechSetupHelper
         }
 
         /// <summary>
-        /// Check installation prerequesites.
+        /// Check installation prerequisites.
         /// PM2
         /// node.js
         /// </summary>
@@ -708,14 +708,14 @@ namespace FinTechSetupHelper
         /// </summary>
         public bool IsProcessRunning(string processName)
         {
-            bool b = false;
+            bool running = false;
 
             try
             {
                 Log.Log.WriteLine("IsProcessRunning invoked().");
                 if (Process.GetProcessesByName(processName).Length > 0)
                 {
-                    b = true;
+                    running = true;
                 }
             }
             catch (System.Exception ex)
@@ -725,7 +725,7 @@ namespace FinTechSetupHelper
                 Log.Log.WriteLine(GetTrace());
             }
 
-            return b;
+            return running;
         }
 
         public void StopProcess(string processName)
@@ -733,8 +733,8 @@ namespace FinTechSetupHelper
             try
             {
                 Log.Log.WriteLine("StopProcess() invoked.");
-                var listoutput = Process.GetProcessesByName(processName);
-                foreach (Process p in listoutput)
+                var processes = Process.GetProcessesByName(processName);
+                foreach (Process p in processes)
                 {
                     p.Kill();
                 }
